@@ -1,0 +1,8 @@
+namespace cydetra.guardian.Domain.Enums;
+
+public enum ExecutionStatus
+{
+    Running,
+    Succeeded,
+    Failed
+}

@@ -1,0 +1,6 @@
+namespace cydetra.guardian.Domain.Enums;
+
+public enum NotificationSeverity
+{
+    Info
+}

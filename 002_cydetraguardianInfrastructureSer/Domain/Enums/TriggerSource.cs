@@ -1,0 +1,7 @@
+namespace cydetra.guardian.Domain.Enums;
+
+public enum TriggerSource
+{
+    Manual,
+    FileSystem
+}
