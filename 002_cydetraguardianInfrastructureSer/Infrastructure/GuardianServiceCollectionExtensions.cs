@@ -17,6 +17,7 @@ public static class GuardianServiceCollectionExtensions
 {
     public static IServiceCollection AddGuardianCore(this IServiceCollection services, AppPathProvider paths)
     {
+        // SQLite creates the database file, but not the folder it lies in.
         Directory.CreateDirectory(paths.RootPath);
         services.AddSingleton(paths);
         services.AddLogging();

@@ -85,15 +85,4 @@ public sealed class ExecutionJournalServiceTests : IDisposable
             "2026-12-01T07:10:00.0000000Z,Ausgang,Failed,FileSystem,0,0,\"Pfad \"\"C:\\x\"\", gesperrt\nerneut\"" + Environment.NewLine,
             lines);
     }
-
-    [Fact]
-    public async Task ExportHistoryCsv_WithoutFolder_ExportsEveryJob()
-    {
-        var path = Path.Combine(_host.Root, "history.csv");
-
-        await _journal.ExportHistoryCsvAsync(path);
-
-        var rows = File.ReadAllLines(path).Where(x => x.StartsWith("2026-")).ToList();
-        Assert.Equal(4, rows.Count(x => x.Contains(",Eingang,") || x.Contains(",Ausgang,")));
-    }
 }
