@@ -11,11 +11,20 @@ using cydetra.guardian.Infrastructure;
 using cydetra.guardian.Infrastructure.Configuration;
 using cydetra.guardian.Infrastructure.Data;
 
+// Script actions run under a 100 ms wall-clock limit, so tests run one at a time, and the script
+// engine is warmed up once: a cold first run or a parallel test's collection could use it up.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace cydetra.guardian.Tests;
 
 public sealed class GuardianTestHost : IDisposable
 {
     private readonly ServiceProvider _provider;
+
+    static GuardianTestHost()
+    {
+        new Jint.Engine().Execute("function run(c) { return { action: [c.x].join('|').toLowerCase() }; }").Invoke("run", new { x = "A" });
+    }
 
     public GuardianTestHost()
     {
