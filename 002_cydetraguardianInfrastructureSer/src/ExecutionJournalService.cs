@@ -34,9 +34,9 @@ public sealed class ExecutionJournalService : IExecutionJournalService
         await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var sizeBefore = await MeasureDatabaseFileAsync(db, cancellationToken);
 
-        var folderJobIds = db.ExecutionJobs.Where(x => x.MonitoredFolderId == folderId).Select(x => x.Id);
-        var deletedItems = await db.ExecutionJobItems.Where(x => folderJobIds.Contains(x.ExecutionJobId)).ExecuteDeleteAsync(cancellationToken);
-        var deletedJobs = await db.ExecutionJobs.Where(x => x.MonitoredFolderId == folderId).ExecuteDeleteAsync(cancellationToken);
+        var folderJobs = db.ExecutionJobs.Where(x => x.MonitoredFolderId == folderId);
+        var deletedItems = await db.ExecutionJobItems.Where(x => folderJobs.Select(job => job.Id).Contains(x.ExecutionJobId)).ExecuteDeleteAsync(cancellationToken);
+        var deletedJobs = await folderJobs.ExecuteDeleteAsync(cancellationToken);
 
         // VACUUM rewrites the file without the freed pages, so the file itself shrinks.
         await db.Database.ExecuteSqlRawAsync("VACUUM", cancellationToken);
