@@ -275,14 +275,21 @@ public sealed class ActionExecutor : IActionExecutor
     }
 
     /// <summary>
-    /// Same target rules as CopyAsync, but the source file is removed from the watched folder.
+    /// Same target rules as CopyAsync, but the source file is removed from the watched folder. A
+    /// target equal to the source, as with no destination for an item in the root, is skipped.
     /// </summary>
     private static Task<ActionExecutionResult> MoveAsync(FileSystemEntryContext item, string destinationDirectory, bool includeRelativePath, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         destinationDirectory = ApplyRelativeDirectory(destinationDirectory, item, includeRelativePath);
         Directory.CreateDirectory(destinationDirectory);
-        var targetPath = GetUniquePath(Path.Combine(destinationDirectory, Path.GetFileName(item.FullPath)));
+        var targetPath = Path.Combine(destinationDirectory, Path.GetFileName(item.FullPath));
+        if (AreSamePath(targetPath, item.FullPath))
+        {
+            return Task.FromResult(ActionExecutionResult.Skipped("Move already in target -> " + targetPath));
+        }
+
+        targetPath = GetUniquePath(targetPath);
         File.Move(item.FullPath, targetPath);
         return Task.FromResult(ActionExecutionResult.Succeeded("Move -> " + targetPath, targetPath));
     }
@@ -318,7 +325,7 @@ public sealed class ActionExecutor : IActionExecutor
     /// The new name stays in the source's directory. If the resolved pattern has no extension, the
     /// source's extension is kept. For example, "a.txt" with the pattern
     /// "{FileNameWithoutExtension}_old" becomes "a_old.txt", or "a_old_1.txt" if that name is
-    /// taken.
+    /// taken. A new name equal to the current one is skipped.
     /// </summary>
     private static Task<ActionExecutionResult> RenameAsync(string sourcePath, string renamePattern, CancellationToken cancellationToken)
     {
@@ -328,7 +335,13 @@ public sealed class ActionExecutor : IActionExecutor
         var fileName = string.IsNullOrWhiteSpace(Path.GetExtension(renamePattern))
             ? renamePattern + extension
             : renamePattern;
-        var targetPath = GetUniquePath(Path.Combine(directory, fileName));
+        var targetPath = Path.Combine(directory, fileName);
+        if (AreSamePath(targetPath, sourcePath))
+        {
+            return Task.FromResult(ActionExecutionResult.Skipped("Rename already in target -> " + targetPath));
+        }
+
+        targetPath = GetUniquePath(targetPath);
         File.Move(sourcePath, targetPath);
         return Task.FromResult(ActionExecutionResult.Succeeded("Rename -> " + targetPath, targetPath));
     }
@@ -337,7 +350,8 @@ public sealed class ActionExecutor : IActionExecutor
     /// Targets are built under the rule's root folder, not under the item's own directory.
     /// Path.GetFullPath collapses any ".." in the pattern. Two checks skip entries that are already
     /// in place: one compares absolute folders, the other compares the normalized relative folder
-    /// with the pattern, using forward slashes and ignoring letter case.
+    /// with the pattern, using forward slashes and ignoring letter case. With the relative path
+    /// kept, an item below the pattern's folder counts as in place too.
     /// </summary>
     private static Task<ActionExecutionResult> SortIntoSubfolderAsync(FileSystemEntryContext item, string folderPattern, bool includeRelativePath, CancellationToken cancellationToken)
     {
@@ -348,9 +362,9 @@ public sealed class ActionExecutor : IActionExecutor
         var normalizedFolderPattern = NormalizeRelativeDirectory(folderPattern);
         var currentRelativeDirectory = NormalizeRelativeDirectory(GetRelativeDirectory(item));
 
-        if (includeRelativePath && !string.IsNullOrWhiteSpace(currentRelativeDirectory))
+        if (includeRelativePath && currentRelativeDirectory.StartsWith(normalizedFolderPattern + "/", StringComparison.OrdinalIgnoreCase))
         {
-            normalizedFolderPattern = NormalizeRelativeDirectory(Path.Combine(folderPattern, currentRelativeDirectory));
+            normalizedFolderPattern = currentRelativeDirectory;
         }
 
         // For example, with includeRelativePath off, root "C:\in", the pattern "pdf" and the item

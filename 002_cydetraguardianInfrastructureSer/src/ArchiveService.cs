@@ -222,9 +222,11 @@ public sealed class ArchiveService : IArchiveService
                 File.Copy(archivePath, backupPath, true);
             }
 
-            // The repack writes into archivePath itself. For an existing .zip this opens the file
-            // in Update mode, so entries are replaced by name rather than the file being rebuilt.
-            await CreateZipAsync(workspacePath, archivePath, cancellationToken);
+            // The repack writes into archivePath itself. The original is deleted first, so the
+            // archive is rebuilt from the workspace and entries removed there are gone. From then
+            // on the repack runs to its end, so a cancel cannot leave a partial archive.
+            File.Delete(archivePath);
+            await CreateZipAsync(workspacePath, archivePath, CancellationToken.None);
 
             return new ArchivePipelineResult
             {
@@ -235,11 +237,12 @@ public sealed class ArchiveService : IArchiveService
         }
         finally
         {
-            // Runs on success and failure alike. The cleanup time stamped here is what
+            // Runs on success, failure and cancellation alike, so the save does not take the
+            // caller's token. The cleanup time stamped here is what
             // CleanupInactiveWorkspacesAsync later compares against its cutoff.
             workspace.IsActive = false;
             workspace.CleanedUpUtc = DateTimeOffset.UtcNow;
-            await db.SaveChangesAsync(cancellationToken);
+            await db.SaveChangesAsync(CancellationToken.None);
 
             // A failed delete is only logged, so the method's result or original exception still
             // wins.

@@ -55,7 +55,7 @@ public sealed class ExecutionActivityService : IExecutionActivityService
             // in the same folder, ending A leaves B as the current rule.
             if (_currentRuleByFolder.TryGetValue(folderId, out var currentRuleId) && currentRuleId == ruleId)
             {
-                _currentRuleByFolder.TryRemove(folderId, out _);
+                _currentRuleByFolder.TryRemove(new KeyValuePair<Guid, Guid>(folderId, ruleId));
             }
 
             RaiseChanged();
@@ -97,7 +97,7 @@ public sealed class ExecutionActivityService : IExecutionActivityService
 
             if (current <= 1)
             {
-                if (source.TryRemove(id, out _))
+                if (source.TryRemove(new KeyValuePair<Guid, int>(id, current)))
                 {
                     return;
                 }

@@ -305,11 +305,20 @@ public sealed class JavaScriptActionService : IJavaScriptActionService
         return Task.FromResult(ActionExecutionResult.Succeeded($"JavaScript Copy -> {targetPath}", targetPath));
     }
 
+    /// <summary>
+    /// A target equal to the source, as with no destination, is skipped.
+    /// </summary>
     private static Task<ActionExecutionResult> MoveAsync(string sourcePath, string destinationDirectory, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         Directory.CreateDirectory(destinationDirectory);
-        var targetPath = GetUniquePath(Path.Combine(destinationDirectory, Path.GetFileName(sourcePath)));
+        var targetPath = Path.Combine(destinationDirectory, Path.GetFileName(sourcePath));
+        if (AreSamePath(targetPath, sourcePath))
+        {
+            return Task.FromResult(ActionExecutionResult.Skipped($"JavaScript Move already in target -> {targetPath}"));
+        }
+
+        targetPath = GetUniquePath(targetPath);
         File.Move(sourcePath, targetPath);
         return Task.FromResult(ActionExecutionResult.Succeeded($"JavaScript Move -> {targetPath}", targetPath));
     }
@@ -343,7 +352,7 @@ public sealed class JavaScriptActionService : IJavaScriptActionService
     /// <summary>
     /// Keeps the item in its own directory. A pattern without an extension takes the source's
     /// extension: a.txt with pattern b becomes b.txt, while pattern b.csv gives b.csv. The pattern
-    /// is used literally.
+    /// is used literally. A new name equal to the current one, as with no pattern, is skipped.
     /// </summary>
     private static Task<ActionExecutionResult> RenameAsync(string sourcePath, string renamePattern, CancellationToken cancellationToken)
     {
@@ -353,7 +362,13 @@ public sealed class JavaScriptActionService : IJavaScriptActionService
         var fileName = string.IsNullOrWhiteSpace(Path.GetExtension(renamePattern))
             ? renamePattern + extension
             : renamePattern;
-        var targetPath = GetUniquePath(Path.Combine(directory, fileName));
+        var targetPath = Path.Combine(directory, fileName);
+        if (AreSamePath(targetPath, sourcePath))
+        {
+            return Task.FromResult(ActionExecutionResult.Skipped($"JavaScript Rename already in target -> {targetPath}"));
+        }
+
+        targetPath = GetUniquePath(targetPath);
         File.Move(sourcePath, targetPath);
         return Task.FromResult(ActionExecutionResult.Succeeded($"JavaScript Rename -> {targetPath}", targetPath));
     }

@@ -48,6 +48,9 @@ public sealed class ActionExecutorTests : IDisposable
         Assert.Equal(Path.Combine(_host.Watched, "archive", "a.txt"), result.OutputPath);
         Assert.True(File.Exists(result.OutputPath));
         Assert.False(File.Exists(item.FullPath));
+        var stay = _host.WriteEntry("b.txt");
+        Assert.True((await Execute(RuleActionType.Move, stay)).IsSkipped);
+        Assert.True(File.Exists(stay.FullPath));
     }
 
     [Fact]
@@ -71,6 +74,9 @@ public sealed class ActionExecutorTests : IDisposable
 
         Assert.Equal(Path.Combine(_host.Watched, $"photo_{DateTime.Now:yyyy}.JPG"), result.OutputPath);
         Assert.False(File.Exists(item.FullPath));
+        var named = _host.WriteEntry($"{DateTime.Now:yyyy}.txt");
+        Assert.True((await Execute(RuleActionType.Rename, named)).IsSkipped);
+        Assert.True(File.Exists(named.FullPath));
     }
 
     [Fact]
@@ -84,6 +90,10 @@ public sealed class ActionExecutorTests : IDisposable
         Assert.Equal(Path.Combine(_host.Watched, "JPG", "photo.JPG"), sorted.OutputPath);
         Assert.True(already.IsSkipped);
         Assert.True(File.Exists(Path.Combine(_host.Watched, "JPG", "other.JPG")));
+        // With the relative folder kept (the default), what sits in or below the pattern's folder stays.
+        Assert.True((await Execute(RuleActionType.SortIntoSubfolder, _host.WriteEntry("JPG/third.JPG"), new { FolderPattern = "{Extension}" })).IsSkipped);
+        Assert.True((await Execute(RuleActionType.SortIntoSubfolder, _host.WriteEntry("JPG/docs/fourth.JPG"), new { FolderPattern = "{Extension}" })).IsSkipped);
+        Assert.False(Directory.Exists(Path.Combine(_host.Watched, "JPG", "JPG")));
     }
 
     [Fact]

@@ -84,10 +84,14 @@ public sealed class ArchiveServiceTests : IDisposable
         var backups = Path.Combine(_host.Root, "backups");
 
         var result = await _archives.ProcessWorkspaceAsync(zipPath, backups, (workspace, ct) =>
-            File.WriteAllTextAsync(Path.Combine(workspace, "added.txt"), "new", ct));
+        {
+            File.Delete(Path.Combine(workspace, "a.txt"));
+            return File.WriteAllTextAsync(Path.Combine(workspace, "added.txt"), "new", ct);
+        });
 
         using var zip = ZipFile.OpenRead(zipPath);
         Assert.NotNull(zip.GetEntry("added.txt"));
+        Assert.Null(zip.GetEntry("a.txt"));
         Assert.StartsWith(_host.Paths.WorkspaceRootPath, result.WorkspacePath);
         Assert.False(Directory.Exists(result.WorkspacePath));
         using var backup = ZipFile.OpenRead(result.BackupPath!);
@@ -99,15 +103,21 @@ public sealed class ArchiveServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task ProcessWorkspace_FailingAction_LeavesTheArchiveAndStillCleansUp()
+    public async Task ProcessWorkspace_FailingOrCancelledAction_LeavesTheArchiveAndStillCleansUp()
     {
         var zipPath = Path.Combine(_host.Root, "data.zip");
         await _archives.CreateZipAsync(MakeSource(), zipPath);
         var original = File.ReadAllBytes(zipPath);
         var backups = Path.Combine(_host.Root, "backups");
 
+        using var cancellation = new CancellationTokenSource();
+
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            _archives.ProcessWorkspaceAsync(zipPath, backups, (_, _) => throw new InvalidOperationException()));
+            _archives.ProcessWorkspaceAsync(zipPath, backups, (_, _) =>
+            {
+                cancellation.Cancel();
+                throw new InvalidOperationException();
+            }, cancellation.Token));
 
         Assert.Equal(original, File.ReadAllBytes(zipPath));
         Assert.False(Directory.Exists(backups));

@@ -42,11 +42,14 @@ public sealed class JavaScriptActionServiceTests : IDisposable
 
         var copied = await Run(item, Returning($"{{ action: ' Copy ', destinationPath: {JsonSerializer.Serialize(target)} }}"));
         var duplicate = await Run(item, Returning("{ action: 'copy' }"));
+        var unnamed = await Run(item, Returning("{ action: 'rename' }"));
+        var unmoved = await Run(item, Returning("{ action: 'move' }"));
         var renamed = await Run(item, Returning("{ action: 'rename', renamePattern: 'b' }"));
         var moved = await Run(_host.WriteEntry("c.txt"), Returning($"{{ action: 'move', destinationPath: {JsonSerializer.Serialize(target)} }}"));
 
         Assert.Equal(Path.Combine(target, "a.txt"), copied.OutputPath);
         Assert.Equal(Path.Combine(_host.Watched, "a_1.txt"), duplicate.OutputPath);
+        Assert.True(unnamed.IsSkipped && unmoved.IsSkipped);
         Assert.Equal(Path.Combine(_host.Watched, "b.txt"), renamed.OutputPath);
         Assert.Equal(Path.Combine(target, "c.txt"), moved.OutputPath);
         Assert.False(File.Exists(item.FullPath));
