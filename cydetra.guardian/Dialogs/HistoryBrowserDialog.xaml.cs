@@ -147,13 +147,11 @@ public partial class HistoryBrowserDialog : CydetraDlgWindow
         ExecutionStatus? selectedStatus = (StatusFilterCombo.SelectedItem as FilterOption<ExecutionStatus?>)?.Value;
         TriggerSource? selectedTrigger = (TriggerFilterCombo.SelectedItem as FilterOption<TriggerSource?>)?.Value;
 
-        List<HistoryRowItem> list = _allItems
+        HistoryGrid.ItemsSource = _allItems
             .Where(x => !selectedStatus.HasValue || x.Status == selectedStatus.Value)
             .Where(x => !selectedTrigger.HasValue || x.TriggerSource == selectedTrigger.Value)
             .OrderByDescending(x => x.StartedUtc)
             .ToList();
-
-        HistoryGrid.ItemsSource = list;
     }
 
     private void Close_Click(object sender, RoutedEventArgs e)

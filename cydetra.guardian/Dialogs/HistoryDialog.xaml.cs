@@ -70,8 +70,7 @@ public partial class HistoryDialog : CydetraDlgWindow
 
         // Reloading after the delete makes the grid show only what the service still holds for
         // this folder.
-        var items = await _journalService.GetRecentJobsAsync(200, _folderId);
-        SetItems(items);
+        SetItems(await _journalService.GetRecentJobsAsync(200, _folderId));
     }
 
     private async void ExportHistory_Click(object sender, RoutedEventArgs e)
@@ -145,12 +144,11 @@ public partial class HistoryDialog : CydetraDlgWindow
         var selectedTrigger = (TriggerFilterCombo.SelectedItem as FilterOption<TriggerSource?>)?.Value;
         // With Status set to one enum value and trigger left at "all", only runs with that status
         // pass, from every trigger, newest first.
-        var filtered = _allItems
+        HistoryGrid.ItemsSource = _allItems
             .Where(x => !selectedStatus.HasValue || x.Status == selectedStatus.Value)
             .Where(x => !selectedTrigger.HasValue || x.TriggerSource == selectedTrigger.Value)
             .OrderByDescending(x => x.StartedUtc)
             .ToList();
-        HistoryGrid.ItemsSource = filtered;
     }
 
     /// <summary>

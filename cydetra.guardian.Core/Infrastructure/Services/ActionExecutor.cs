@@ -317,7 +317,7 @@ public sealed class ActionExecutor : IActionExecutor
 
         // The title and message are passed as the fixed strings shown, and the notification
         // service decides how to display them.
-        await _notificationService.NotifyAsync("Notification_Title", "Notification_SafeDelete", Domain.Enums.NotificationSeverity.Info, cancellationToken);
+        await _notificationService.NotifyAsync("Notification_Title", "Notification_SafeDelete", NotificationSeverity.Info, cancellationToken);
         return ActionExecutionResult.Succeeded("SafeDelete -> " + targetPath, targetPath);
     }
 
@@ -458,7 +458,7 @@ public sealed class ActionExecutor : IActionExecutor
     {
         var title = GetNotificationText(config, "Title", "TitleKey", "Notification_Title");
         var message = GetNotificationText(config, "Message", "MessageKey", "Notification_Generic");
-        await _notificationService.NotifyAsync(title, message, Domain.Enums.NotificationSeverity.Info, cancellationToken);
+        await _notificationService.NotifyAsync(title, message, NotificationSeverity.Info, cancellationToken);
         return ActionExecutionResult.Succeeded("Notify");
     }
 
@@ -466,7 +466,7 @@ public sealed class ActionExecutor : IActionExecutor
     {
         var title = GetNotificationText(config, "Title", "TitleKey", "Notification_Title");
         var message = GetNotificationText(config, "Message", "MessageKey", "Notification_Generic");
-        await _notificationService.NotifyToastAsync(title, message, Domain.Enums.NotificationSeverity.Info, cancellationToken);
+        await _notificationService.NotifyToastAsync(title, message, NotificationSeverity.Info, cancellationToken);
         return ActionExecutionResult.Succeeded("ToastNotify");
     }
 

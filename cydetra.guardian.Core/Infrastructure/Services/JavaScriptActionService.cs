@@ -133,7 +133,7 @@ public sealed class JavaScriptActionService : IJavaScriptActionService
 
     private static Engine CreateEngine()
     {
-        var engine = new Engine(options =>
+        return new Engine(options =>
         {
             // Strict mode applies JavaScript strict-mode rules, so for example assigning to an
             // undeclared variable throws.
@@ -143,8 +143,6 @@ public sealed class JavaScriptActionService : IJavaScriptActionService
             options.LimitRecursion(64);
             options.MaxStatements(MaxStatements);
         });
-
-        return engine;
     }
 
     /// <summary>
@@ -237,7 +235,7 @@ public sealed class JavaScriptActionService : IJavaScriptActionService
     /// </summary>
     private static string? GetProperty(ObjectInstance instance, string propertyName)
     {
-        var value = instance.Get((JsValue)propertyName);
+        var value = instance.Get(propertyName);
         if (value.IsNull() || value.IsUndefined())
         {
             return null;
